@@ -218,7 +218,6 @@ namespace e_Logger
 
     }
 
-    public delegate void MyTimeControlEventHandler(DateTime e);
     public class TimeControl
     {
         private DispatcherTimer tmrClock;
