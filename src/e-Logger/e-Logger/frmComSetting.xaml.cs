@@ -62,6 +62,7 @@ namespace e_Logger
             if (ComFlag)
             {
                 // 通信設定変更
+                Common.COM.Disconnect();
                 Common.COM.Connect(Common.Backup.ComPortName, 
                     Common.COM_BAUDRATE, Common.COM_PARITY, Common.COM_DATABITS, Common.COM_STOPBITS);
             }
