@@ -6,13 +6,14 @@
 # values come from V (volts) and I (amperes); only the identity line is fixed.
 V=$1
 I=$2
+read -r R P OUTPUT < <(awk -v v="$V" -v i="$I" 'BEGIN { print ((i == 0) ? "9.9E+37" : v / i), v * i, ((i == 0) ? 0 : 1) }')
 while read -r line; do
 	case "${line%$'\r'}" in
 	"MEAS:VOLT?") answer=$V ;;
 	"MEAS:CURR?") answer=$I ;;
-	"MEAS:RES?") answer=$(awk -v v="$V" -v i="$I" 'BEGIN { print (i == 0) ? "9.9E+37" : v / i }') ;;
-	"MEAS:POW?") answer=$(awk -v v="$V" -v i="$I" 'BEGIN { print v * i }') ;;
-	"INP?") answer=$(awk -v i="$I" 'BEGIN { print (i == 0) ? 0 : 1 }') ;;
+	"MEAS:RES?") answer=$R ;;
+	"MEAS:POW?") answer=$P ;;
+	"INP?") answer=$OUTPUT ;;
 	"*IDN?") answer="SELTALIO,SLE-150,0001234,1.02" ;;
 	*) continue ;;
 	esac

@@ -56,6 +56,18 @@ namespace e_Logger.Tests
             while (com.IsBusy) Thread.Sleep(5);
         }
 
+        // 4 回失敗しても OK のまま、5 回目でエラーになる
+        private static void FailFiveTimes(SeltaLioSeries com, Communication.ErrCodeList error)
+        {
+            for (int i = 0; i < 4; i++)
+            {
+                Poll(com, SeltaLioSeries.ReadCommandList.PV_Voltage);
+                Assert.Equal(Communication.ErrCodeList.OK, com.ErrorCode);
+            }
+            Poll(com, SeltaLioSeries.ReadCommandList.PV_Voltage);
+            Assert.Equal(error, com.ErrorCode);
+        }
+
         [Fact]
         public void PollingReadsEveryValueOfTheLoad()
         {
@@ -94,13 +106,7 @@ namespace e_Logger.Tests
             {
                 com = Connect(pty.PortName);
                 com.CommunicationTimeout = 100;
-                for (int i = 0; i < 4; i++)
-                {
-                    Poll(com, SeltaLioSeries.ReadCommandList.PV_Voltage);
-                    Assert.Equal(Communication.ErrCodeList.OK, com.ErrorCode);
-                }
-                Poll(com, SeltaLioSeries.ReadCommandList.PV_Voltage);
-                Assert.Equal(Communication.ErrCodeList.BadReceiveTimeout, com.ErrorCode);
+                FailFiveTimes(com, Communication.ErrCodeList.BadReceiveTimeout);
                 com.Disconnect();
             }
 
@@ -108,13 +114,7 @@ namespace e_Logger.Tests
             using (Pty pty = new Pty(Load("x", "2.5")))
             {
                 com = Connect(pty.PortName);
-                for (int i = 0; i < 4; i++)
-                {
-                    Poll(com, SeltaLioSeries.ReadCommandList.PV_Voltage);
-                    Assert.Equal(Communication.ErrCodeList.OK, com.ErrorCode);
-                }
-                Poll(com, SeltaLioSeries.ReadCommandList.PV_Voltage);
-                Assert.Equal(Communication.ErrCodeList.BadReceiveData, com.ErrorCode);
+                FailFiveTimes(com, Communication.ErrCodeList.BadReceiveData);
 
                 Poll(com, SeltaLioSeries.ReadCommandList.PV_Current);
                 Assert.Equal(Communication.ErrCodeList.OK, com.ErrorCode);
