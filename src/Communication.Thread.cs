@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;             // CultureInfo
 using System.IO.Ports;                  // SerialPort
 using System.Text;                      // Encoding
 using System.Threading;                 // Thread
@@ -154,16 +155,16 @@ namespace IxteRia
                 switch (RequestCommand)
                 {
                     case ReadCommandList.PV_Voltage:
-                        DataBlock.Voltage = double.Parse(ch);
+                        DataBlock.Voltage = double.Parse(ch, CultureInfo.InvariantCulture);
                         break;
                     case ReadCommandList.PV_Current:
-                        DataBlock.Current = double.Parse(ch);
+                        DataBlock.Current = double.Parse(ch, CultureInfo.InvariantCulture);
                         break;
                     case ReadCommandList.PV_Ohm:
-                        DataBlock.Ohm = double.Parse(ch);
+                        DataBlock.Ohm = double.Parse(ch, CultureInfo.InvariantCulture);
                         break;
                     case ReadCommandList.PV_Watt:
-                        DataBlock.Watt = double.Parse(ch);
+                        DataBlock.Watt = double.Parse(ch, CultureInfo.InvariantCulture);
                         break;
                     case ReadCommandList.PV_OutputStatus:
                         int flag = int.Parse(ch);

@@ -136,7 +136,7 @@ namespace IxteRia
                 m_SerialPort.PortName = PortName;
                 m_SerialPort.BaudRate = Baudrate;
                 m_SerialPort.Parity = Parity;
-
+                m_SerialPort.DataBits = DataBits;
                 m_SerialPort.StopBits = StopBits;
                 m_SerialPort.RtsEnable = true;
             }

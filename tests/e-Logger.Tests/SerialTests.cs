@@ -1,10 +1,15 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.IO.Ports;
+using System.Reflection;
 using System.Threading;
 using IxteRia;
 using Xunit;
+
+// 通信スレッドのカルチャを変えるテストがあるので、テストを並行させない
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace e_Logger.Tests
 {
@@ -76,12 +81,26 @@ namespace e_Logger.Tests
                 SeltaLioSeries com = Connect(pty.PortName);
                 Assert.Equal(Communication.ErrCodeList.OK, com.ErrorCode);
                 Assert.True(com.IsRunning);
-                foreach (SeltaLioSeries.ReadCommandList command in Enum.GetValues<SeltaLioSeries.ReadCommandList>())
+                // 小数点がカンマの地域設定でも、負荷の応答は . で読む
+                CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+                try
                 {
-                    Poll(com, command);
-                    Assert.Equal(Communication.ErrCodeList.OK, com.ErrorCode);
+                    foreach (SeltaLioSeries.ReadCommandList command in Enum.GetValues<SeltaLioSeries.ReadCommandList>())
+                    {
+                        Poll(com, command);
+                        Assert.Equal(Communication.ErrCodeList.OK, com.ErrorCode);
+                    }
+                }
+                finally
+                {
+                    CultureInfo.DefaultThreadCurrentCulture = null;
                 }
                 com.Disconnect();
+
+                // データビットはポートに渡る（擬似端末は 7 ビットで開けないので、ポートの設定を見る）
+                com.Connect(pty.PortName, 9600, Parity.None, 7, StopBits.One);
+                SerialPort port = (SerialPort)typeof(Communication).GetField("m_SerialPort", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(com);
+                Assert.Equal(7, port.DataBits);
 
                 Assert.Equal(12.5, com.DataBlock.Voltage);
                 Assert.Equal(2.5, com.DataBlock.Current);

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.ComponentModel;
+using System.Globalization;
 
 namespace e_Logger
 {
@@ -192,10 +193,10 @@ namespace e_Logger
             string[] ItemName = { "Time", "V", "A", "Ohm", "W", "Output" };
             string[] WriteData = new string[ItemName.Length];
             WriteData[0] = NowTime.ToLongTimeString();
-            WriteData[1] = Common.COM.DataBlock.Voltage.ToString();
-            WriteData[2] = Common.COM.DataBlock.Current.ToString();
-            WriteData[3] = Common.COM.DataBlock.Ohm.ToString();
-            WriteData[4] = Common.COM.DataBlock.Watt.ToString();
+            WriteData[1] = Common.COM.DataBlock.Voltage.ToString(CultureInfo.InvariantCulture);
+            WriteData[2] = Common.COM.DataBlock.Current.ToString(CultureInfo.InvariantCulture);
+            WriteData[3] = Common.COM.DataBlock.Ohm.ToString(CultureInfo.InvariantCulture);
+            WriteData[4] = Common.COM.DataBlock.Watt.ToString(CultureInfo.InvariantCulture);
             if (Common.COM.DataBlock.IsOutput)
             {   // Output = ON
                 WriteData[5] = "ON";
