@@ -97,8 +97,8 @@ namespace IxteRia
         private int SilentInterval_Calc(int Baudrate)
         {
             decimal ch = Baudrate / 8;
-            ch = Math.Round((decimal)1000 / ch, 1);
-            ch = Math.Ceiling(ch * (decimal)3.5);
+            ch = Math.Round(1000m / ch, 1);
+            ch = Math.Ceiling(ch * 3.5m);
             if (ch <= 0) ch = 1;
             return ((int)ch);
         }

@@ -198,15 +198,15 @@ namespace e_Logger
         public static string GetValueStringFormat(double value, int totalDigit)
         {
             string format = "#0.0";
-            int DD = totalDigit - ((int)value).ToString().Length;
-            if (DD <= 0)
+            int DecimalDigit = totalDigit - ((int)value).ToString().Length;
+            if (DecimalDigit <= 0)
             {
                 format = "#0";
             }
             else
             {
                 format = "#0.";
-                for (int i = 0; i < DD; i++)
+                for (int i = 0; i < DecimalDigit; i++)
                 {
                     format += "0";
                 }

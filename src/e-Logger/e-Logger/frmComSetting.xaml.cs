@@ -111,8 +111,7 @@ namespace e_Logger
         {
             if (e.Source.GetType().Equals(typeof(TextBox)))
             {
-                TextBox AA = (TextBox)e.Source;
-                AA.SelectAll();
+                ((TextBox)e.Source).SelectAll();
             }
         }
 
